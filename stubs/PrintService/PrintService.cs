@@ -25,7 +25,7 @@ namespace Selvavio.Stubs {
 
         sealed class Job {
             public int Id; public Dictionary<string, object> Fields; public byte[] Bytes; public string Sha, Etag;
-            public DateTime CreatedAt; public string Status = "WAITING", Error = "", PrinterUsed; public bool Claimed, Acked;
+            public DateTime CreatedAt; public string Status = "WAITING", Error = ""; public bool Claimed, Acked;
         }
 
         public static int Main(string[] args) {
@@ -108,7 +108,7 @@ namespace Selvavio.Stubs {
                 }
                 else if (job == null) Send(response, 404, "NOT_FOUND", null, "任务不存在");
                 else if (parts[2] == "file") SendFile(request, response, job);
-                else if (parts[2] == "ack") { job.Acked = true; job.Status = Text(body, "status"); job.Error = Text(body, "error"); job.PrinterUsed = Text(body, "printer_name"); Send(response, 200, "OK", null, ""); }
+                else if (parts[2] == "ack") { job.Acked = true; job.Status = Text(body, "status"); job.Error = Text(body, "error"); Send(response, 200, "OK", null, ""); }
                 else if (parts[2] == "reprint") Reprint(response, job, Text(body, "request_key"));
                 else Send(response, 404, "NOT_FOUND", null, "未知路径");
             }
