@@ -25,6 +25,7 @@ In the settings tab type:
   接入令牌    $token
   SumatraPDF  $PWD/stubs/SumatraPDF
   浏览器      $PWD/stubs/chromium
+  PDF人工查看 $PWD/stubs/chromium
   认领延迟/分 0
 tick 启用 on the SelvavioPDF row, then "保存并开始接单". Printed files land in ~/PDF (cups-pdf).
 TXT

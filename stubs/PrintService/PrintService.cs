@@ -19,18 +19,20 @@ namespace Selvavio.Stubs {
         static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
         readonly HttpListener listener = new HttpListener();
         readonly string token;
+        readonly long firstId;
         readonly object gate = new object();
         readonly List<Job> jobs = new List<Job>();
         readonly Dictionary<string, string> reprints = new Dictionary<string, string>();
 
         sealed class Job {
-            public int Id; public Dictionary<string, object> Fields; public byte[] Bytes; public string Sha, Etag;
+            public long Id; public Dictionary<string, object> Fields; public byte[] Bytes; public string Sha, Etag;
             public DateTime CreatedAt; public string Status = "WAITING", Error = ""; public bool Claimed, Acked;
         }
 
         public static int Main(string[] args) {
             if (args.Length != 3) { Console.Error.WriteLine("usage: PrintService.exe <port> <token> <jobs.json>"); return 2; }
-            using (new PrintService(int.Parse(args[0]), args[1], args[2])) {
+            // Numbered from the start time, so that no id repeats across runs, as with a real service.
+            using (new PrintService(int.Parse(args[0]), args[1], args[2], DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())) {
                 Console.WriteLine("print service on http://127.0.0.1:" + args[0] + "/");
                 Thread.Sleep(Timeout.Infinite);
             }
@@ -38,8 +40,8 @@ namespace Selvavio.Stubs {
         }
 
         /// <summary>Each entry of the jobs file holds the job's wire fields (order_no, job_type, params, printer_name, ...) and "file", relative to the jobs file.</summary>
-        public PrintService(int port, string token, string jobsFile) {
-            this.token = token;
+        public PrintService(int port, string token, string jobsFile, long firstId = 1) {
+            this.token = token; this.firstId = firstId;
             string folder = Path.GetDirectoryName(Path.GetFullPath(jobsFile));
             foreach (Dictionary<string, object> entry in (object[])Serializer.DeserializeObject(File.ReadAllText(jobsFile))) {
                 var fields = new Dictionary<string, object>(entry);
@@ -52,7 +54,7 @@ namespace Selvavio.Stubs {
         }
 
         Job Add(Dictionary<string, object> fields, byte[] bytes, string fileName) {
-            var job = new Job { Id = jobs.Count + 1, Fields = fields, Bytes = bytes, CreatedAt = DateTime.UtcNow };
+            var job = new Job { Id = firstId + jobs.Count, Fields = fields, Bytes = bytes, CreatedAt = DateTime.UtcNow };
             job.Fields["file_name"] = fileName;
             if (fields.ContainsKey("printer_name")) job.Fields["printer_id"] = fields["printer_name"];
             if (bytes != null) {
