@@ -348,10 +348,10 @@ namespace Selvavio.PrintClient {
         static void OpenDirectory(string path) { if(String.IsNullOrWhiteSpace(path))return; Directory.CreateDirectory(path); Process.Start(path); }
         /// <summary>
         /// Closing from the window's close box only hides to the tray; a real exit needs the tray
-        /// menu to set exiting first. If stopping the worker throws, the close is cancelled and
-        /// exiting is reset, so the tray icon and the log subscription stay alive for a later
-        /// attempt.
+        /// menu to set exiting first, unless the close is not the user's, such as logoff or
+        /// shutdown. If stopping the worker throws, the close is cancelled and exiting is reset,
+        /// so the tray icon and the log subscription stay alive for a later attempt.
         /// </summary>
-        void OnFormClosing(object sender,FormClosingEventArgs args) { if(!exiting) { args.Cancel=true;Hide();return;} try { if(worker!=null)worker.Stop(); } catch(Exception e) { args.Cancel=true;exiting=false;MessageBox.Show(this,e.Message,"退出被延后",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;} tray.Visible=false;tray.Dispose();ClientLog.Written-=LogLine; }
+        void OnFormClosing(object sender,FormClosingEventArgs args) { if(!exiting&&args.CloseReason==CloseReason.UserClosing) { args.Cancel=true;Hide();return;} try { if(worker!=null)worker.Stop(); } catch(Exception e) { args.Cancel=true;exiting=false;MessageBox.Show(this,e.Message,"退出被延后",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;} tray.Visible=false;tray.Dispose();ClientLog.Written-=LogLine; }
     }
 }

@@ -245,9 +245,9 @@ namespace Selvavio.PrintClient
             var copies = separator ? 1 : Math.Max(1, Math.Min(999, Json.Number(Json.Get(job.Parameters, "copies"), 1)));
             settings.Add(copies + "x");
             settings.Add(separator || Json.Text(Json.Get(job.Parameters, "organization_mode")) == "SAME_PAGE" ? "nocollate" : "collate");
-            // Duplex only when requested and not a separator; "duplexshort" supplies the 180°
-            // back-side flip.
-            settings.Add(!separator && Json.Text(Json.Get(job.Parameters, "duplex")) == "DUPLEX" ? (route.FlipBack180 ? "duplexshort" : "duplex") : "simplex");
+            // Duplex only when requested (in any case, as in routing) and not a separator;
+            // "duplexshort" supplies the 180° back-side flip.
+            settings.Add(!separator && Json.Text(Json.Get(job.Parameters, "duplex")).ToUpperInvariant() == "DUPLEX" ? (route.FlipBack180 ? "duplexshort" : "duplex") : "simplex");
             settings.Add("fit");
             // Job parameters override any print settings embedded in the PDF.
             settings.Add("ignore-pdf-print-settings");

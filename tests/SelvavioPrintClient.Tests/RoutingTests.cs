@@ -28,6 +28,9 @@ namespace Selvavio.PrintClient {
             Assert.True(PrintRouting.Choose(config, Doc("DUPLEX", "LANDSCAPE")).FlipBack180);
             Assert.False(PrintRouting.Choose(config, Doc("DUPLEX", "PORTRAIT")).FlipBack180);
             Assert.False(PrintRouting.Choose(config, Doc("SIMPLEX", "LANDSCAPE")).FlipBack180);
+            // The server's casing must not turn a duplex job into a simplex print.
+            var lower = Doc("duplex", "landscape");
+            Assert.Contains(",duplexshort,", PrintEngine.BuildPrintSettings(lower, PrintRouting.Choose(config, lower)));
         }
 
         [Theory]
