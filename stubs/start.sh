@@ -11,7 +11,7 @@ if [ -n "$missing" ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
-dotnet build -v q -nologo 001_SelvavioPrintClient/SelvavioPrintClient.csproj
+dotnet build -v q -nologo SelvavioPrintClient/SelvavioPrintClient.csproj
 dotnet build -v q -nologo stubs/PrintService/PrintService.csproj
 pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
 sleep 1
@@ -29,5 +29,5 @@ In the settings tab type:
   认领延迟/分 0
 tick 启用 on the SelvavioPDF row, then "保存并开始接单". Printed files land in ~/PDF (cups-pdf).
 TXT
-client=001_SelvavioPrintClient/bin/Debug/net48/SelvavioPrintClient.exe
+client=SelvavioPrintClient/bin/Debug/net48/SelvavioPrintClient.exe
 if [ -n "${DISPLAY:-}" ]; then mono "$client"; else xvfb-run -a -s "-screen 0 1280x900x24" mono "$client"; fi
