@@ -21,8 +21,7 @@ namespace Selvavio.PrintClient {
             if (handler == null) return;
             // Each observer is called on its own so one failing handler does not keep the rest
             // from getting the line.
-            foreach (Delegate item in handler.GetInvocationList()) {
-                var observer = (Action<string>)item;
+            foreach (Action<string> observer in handler.GetInvocationList()) {
                 try { observer(line); }
                 // Service polling must not stop because the optional window is closed or a shutdown race occurs.
                 catch (Exception) { }

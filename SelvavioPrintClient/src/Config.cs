@@ -16,7 +16,7 @@ namespace Selvavio.PrintClient
         public bool IsDefault { get; set; }
         public List<PaperTray> Trays { get; set; }
         public List<string> Bindings { get; set; }
-        public PrinterProfile() { ModelKey = "自定义"; Trays = new List<PaperTray>(); Bindings = new List<string>(); }
+        public PrinterProfile() { ModelKey = DeviceProfiles.Custom; Trays = new List<PaperTray>(); Bindings = new List<string>(); }
     }
 
     public sealed class PaperTray

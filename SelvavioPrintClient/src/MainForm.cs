@@ -49,8 +49,8 @@ namespace Selvavio.PrintClient {
 
         void BuildUi() {
             TabControl tabs=new TabControl{Dock=DockStyle.Fill};
-            TabPage settingsPage=new TabPage("连接与打印机"){AutoScroll=true}, queuePage=new TabPage("待打印任务池"), recentPage=new TabPage("订单查询与补打"), taskPage=new TabPage("本机最近任务"), logPage=new TabPage("运行日志");
-            tabs.TabPages.AddRange(new[]{settingsPage,queuePage,recentPage,taskPage,logPage}); Controls.Add(tabs);
+            TabPage settingsPage=new TabPage("连接与打印机"){AutoScroll=true}, queuePage=new TabPage("待打印任务池"), searchPage=new TabPage("订单查询与补打"), taskPage=new TabPage("本机最近任务"), logPage=new TabPage("运行日志");
+            tabs.TabPages.AddRange(new[]{settingsPage,queuePage,searchPage,taskPage,logPage}); Controls.Add(tabs);
             status.Dock=DockStyle.Bottom;
             status.Height=30;
             status.Padding=new Padding(8);
@@ -89,10 +89,10 @@ namespace Selvavio.PrintClient {
             poolJobs.Columns.Add("id","任务编号"); poolJobs.Columns.Add("order","订单号"); poolJobs.Columns.Add("file","文件"); poolJobs.Columns.Add("kind","类型"); poolJobs.Columns.Add("paper","纸型"); poolJobs.Columns.Add("mode","印法"); poolJobs.Columns.Add("duplex","单双面"); poolJobs.Columns.Add("printer","指定打印机"); poolJobs.Columns.Add("created","创建时间");
             queuePage.Controls.Add(poolJobs);
 
-            recentPage.Controls.Add(Caption("订单号",14,16,65)); recentPage.Controls.Add(Edit(orderNumber,85,16,280)); recentPage.Controls.Add(Button("查询",380,16,90,Search));
-            recentPage.Controls.Add(Button("核对后补打选中任务",480,16,170,Reprint)); currentJob.Multiline=true; currentJob.ReadOnly=true; currentJob.SetBounds(14,55,900,55); recentPage.Controls.Add(currentJob);
+            searchPage.Controls.Add(Caption("订单号",14,16,65)); searchPage.Controls.Add(Edit(orderNumber,85,16,280)); searchPage.Controls.Add(Button("查询",380,16,90,Search));
+            searchPage.Controls.Add(Button("核对后补打选中任务",480,16,170,Reprint)); currentJob.Multiline=true; currentJob.ReadOnly=true; currentJob.SetBounds(14,55,900,55); searchPage.Controls.Add(currentJob);
             foundJobs.SetBounds(14,125,900,455); foundJobs.ReadOnly=true; foundJobs.AllowUserToAddRows=false; foundJobs.SelectionMode=DataGridViewSelectionMode.FullRowSelect; foundJobs.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill;
-            foundJobs.Columns.Add("id","任务编号"); foundJobs.Columns.Add("kind","类型"); foundJobs.Columns.Add("file","文件"); foundJobs.Columns.Add("state","状态"); foundJobs.Columns.Add("error","错误"); recentPage.Controls.Add(foundJobs);
+            foundJobs.Columns.Add("id","任务编号"); foundJobs.Columns.Add("kind","类型"); foundJobs.Columns.Add("file","文件"); foundJobs.Columns.Add("state","状态"); foundJobs.Columns.Add("error","错误"); searchPage.Controls.Add(foundJobs);
 
             taskPage.Controls.Add(Button("刷新本机任务",14,16,135,(s,e)=>RefreshRecent()));
             taskPage.Controls.Add(Button("打开选中PDF（人工）",165,16,170,(s,e)=>OpenSelectedPdf()));
@@ -157,8 +157,8 @@ namespace Selvavio.PrintClient {
                 // Printers with no saved profile get a guessed model. A saved or guessed key that
                 // is not among the known profile names falls back to "自定义", because the combo box
                 // cell needs its value to be one of its items.
-                string selectedModel=p==null?DeviceProfiles.Guess(name):String.IsNullOrWhiteSpace(p.ModelKey)?"自定义":p.ModelKey;
-                if (!DeviceProfiles.Names.Contains(selectedModel)) selectedModel="自定义";
+                string selectedModel=p==null?DeviceProfiles.Guess(name):String.IsNullOrWhiteSpace(p.ModelKey)?DeviceProfiles.Custom:p.ModelKey;
+                if (!DeviceProfiles.Names.Contains(selectedModel)) selectedModel=DeviceProfiles.Custom;
                 // A printer is enabled only if it has a saved profile. With no profile, the
                 // default flag follows the system default printer.
                 printers.Rows.Add(p!=null,name,p!=null?p.IsDefault:name==defaultName,trays,bindings,selectedModel,p==null?"":p.UtilityTray);
@@ -167,7 +167,7 @@ namespace Selvavio.PrintClient {
         }
 
         void UpdateDeviceHint() {
-            DataGridViewRow row=printers.CurrentRow; string model=row==null?"自定义":Convert.ToString(row.Cells["model"].Value);
+            DataGridViewRow row=printers.CurrentRow; string model=row==null?DeviceProfiles.Custom:Convert.ToString(row.Cells["model"].Value);
             deviceHint.Text=DeviceProfiles.Hint(model)+" 建议仅供参考；实际纸盒和打印方式均可自由选择，出纸前请试印核对。";
         }
 
@@ -203,7 +203,7 @@ namespace Selvavio.PrintClient {
             // name, 2 default, 3 trays, 4 bindings), so the column order set up in
             // SetupPrinterGrid must not change.
             foreach(DataGridViewRow row in printers.Rows) if(Convert.ToBoolean(row.Cells[0].Value??false)) {
-                PrinterProfile p=new PrinterProfile{Name=Convert.ToString(row.Cells[1].Value),IsDefault=Convert.ToBoolean(row.Cells[2].Value??false),ModelKey=Convert.ToString(row.Cells["model"].Value??"自定义"),UtilityTray=Convert.ToString(row.Cells["utilityTray"].Value??"").Trim()};
+                PrinterProfile p=new PrinterProfile{Name=Convert.ToString(row.Cells[1].Value),IsDefault=Convert.ToBoolean(row.Cells[2].Value??false),ModelKey=Convert.ToString(row.Cells["model"].Value??DeviceProfiles.Custom),UtilityTray=Convert.ToString(row.Cells["utilityTray"].Value??"").Trim()};
                 foreach(string raw in Convert.ToString(row.Cells[3].Value??"").Split(new[]{';'},StringSplitOptions.RemoveEmptyEntries)) {
                     // Each entry is split only at its first '=', so the paper code may itself
                     // contain '='. A blank tray name or a blank paper code rejects the whole
@@ -246,16 +246,16 @@ namespace Selvavio.PrintClient {
 
         void OpenSelectedPdf() {
             if(recentJobs.SelectedRows.Count==0)return;
-            JobState j=recentJobs.SelectedRows[0].Tag as JobState;
+            JobState job=recentJobs.SelectedRows[0].Tag as JobState;
             try {
-                if(j==null || String.IsNullOrWhiteSpace(j.File) || j.FileDeletedAt!=0) throw new FileNotFoundException("此任务没有保留可供人工查看的 PDF 文件。");
+                if(job==null || String.IsNullOrWhiteSpace(job.File) || job.FileDeletedAt!=0) throw new FileNotFoundException("此任务没有保留可供人工查看的 PDF 文件。");
                 // The folder is normalised with exactly one trailing separator, so a sibling
                 // folder whose name only begins with the download folder's name does not pass the
                 // prefix test below.
                 string expectedFolder=Path.GetFullPath(config.DownloadDirectory).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar)+Path.DirectorySeparatorChar;
                 // Only a .pdf file that resolves inside the configured download directory is
                 // opened; a path recorded in the job ledger is not enough on its own.
-                string path=Path.GetFullPath(j.File); if(!path.StartsWith(expectedFolder,StringComparison.OrdinalIgnoreCase) || !String.Equals(Path.GetExtension(path),".pdf",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("任务文件不在本机 PDF 下载目录内，不能打开。");
+                string path=Path.GetFullPath(job.File); if(!path.StartsWith(expectedFolder,StringComparison.OrdinalIgnoreCase) || !String.Equals(Path.GetExtension(path),".pdf",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("任务文件不在本机 PDF 下载目录内，不能打开。");
                 if(!File.Exists(path)) throw new FileNotFoundException("PDF 已被清理或移动。",path);
                 string viewer=pdfViewer.Text.Trim(); if(!String.IsNullOrWhiteSpace(viewer) && !File.Exists(viewer)) throw new FileNotFoundException("PDF 查看程序不存在，请重新选择 WPS PDF。",viewer);
                 // With no viewer set, the PDF itself is started through the shell so Windows picks
@@ -264,7 +264,7 @@ namespace Selvavio.PrintClient {
                 ProcessStartInfo info=String.IsNullOrWhiteSpace(viewer)?new ProcessStartInfo(path):new ProcessStartInfo(viewer,"\""+path.Replace("\"","\\\"")+"\"");
                 info.UseShellExecute=true;
                 if(Process.Start(info)==null) throw new IOException("无法打开 PDF 查看程序。");
-                ClientLog.Write("INFO","人工打开任务 "+j.Id+" 的 PDF；自动打印状态未更改。");
+                ClientLog.Write("INFO","人工打开任务 "+job.Id+" 的 PDF；自动打印状态未更改。");
             } catch(Exception e) { MessageBox.Show(this,e.Message,"无法打开 PDF",MessageBoxButtons.OK,MessageBoxIcon.Warning); }
         }
 
@@ -288,7 +288,7 @@ namespace Selvavio.PrintClient {
             // The worker and revision are captured before the thread-pool call; a result is shown
             // only if neither has changed, so a slow earlier search cannot overwrite a newer one
             // or land after a restart.
-            ThreadPool.QueueUserWorkItem(state=>{ try { object n=current.Search(number); Ui(()=>{ if(!ReferenceEquals(worker,current)||revision!=searchRevision) return; foundJobs.Rows.Clear(); foreach(object i in Json.Items(n)) { Dictionary<string,object> j=Json.Object(i); foundJobs.Rows.Add(Json.Text(Json.Get(j,"id")),Json.Text(Json.Get(j,"job_type")),Json.Text(Json.Get(j,"file_name")),Json.Text(Json.Get(j,"job_status")),Json.Text(Json.Get(j,"error_message"))); } }); } catch(Exception e){ Ui(()=>{ if(ReferenceEquals(worker,current)&&revision==searchRevision)MessageBox.Show(this,e.Message,"查询失败",MessageBoxButtons.OK,MessageBoxIcon.Warning); }); } });
+            ThreadPool.QueueUserWorkItem(state=>{ try { object result=current.Search(number); Ui(()=>{ if(!ReferenceEquals(worker,current)||revision!=searchRevision) return; foundJobs.Rows.Clear(); foreach(object item in Json.Items(result)) { Dictionary<string,object> row=Json.Object(item); foundJobs.Rows.Add(Json.Text(Json.Get(row,"id")),Json.Text(Json.Get(row,"job_type")),Json.Text(Json.Get(row,"file_name")),Json.Text(Json.Get(row,"job_status")),Json.Text(Json.Get(row,"error_message"))); } }); } catch(Exception e){ Ui(()=>{ if(ReferenceEquals(worker,current)&&revision==searchRevision)MessageBox.Show(this,e.Message,"查询失败",MessageBoxButtons.OK,MessageBoxIcon.Warning); }); } });
         }
         void RefreshPool(object sender,EventArgs args) {
             if(worker==null){MessageBox.Show(this,"请先保存并启动客户端。");return;}
@@ -315,13 +315,13 @@ namespace Selvavio.PrintClient {
             // Only document jobs in DONE or FAILED state may be requeued. The values come from the
             // type and status cells of the search grid, so those column positions must stay in
             // step with the columns built in BuildUi.
-            if(Convert.ToString(row.Cells[1].Value)!="DOC" || new[]{"DONE","FAILED"}.Contains(Convert.ToString(row.Cells[3].Value))==false) { MessageBox.Show(this,"仅能补打已完成或失败的文档任务，请先核对实际出纸结果。"); return; }
+            if(Convert.ToString(row.Cells[1].Value)!="DOC" || !new[]{"DONE","FAILED"}.Contains(Convert.ToString(row.Cells[3].Value))) { MessageBox.Show(this,"仅能补打已完成或失败的文档任务，请先核对实际出纸结果。"); return; }
             DialogResult confirmed=MessageBox.Show(this,"请先核对实际出纸结果。确认将任务 "+id+" 重新排队？","人工补打",MessageBoxButtons.YesNo,MessageBoxIcon.Warning);
             if(confirmed!=DialogResult.Yes)return;
             // The worker is checked again on the pool thread because it may have been stopped
             // while the confirmation box was open; the success message is also suppressed once the
             // worker has changed.
-            ThreadPool.QueueUserWorkItem(state=>{ try { if(!ReferenceEquals(worker,current))return; current.Reprint(id); Action ok=()=>{if(ReferenceEquals(worker,current))MessageBox.Show(this,"补打任务已排队。","完成");};Ui(ok); } catch(Exception e){ Ui(()=>{ if(ReferenceEquals(worker,current))MessageBox.Show(this,e.Message,"补打失败",MessageBoxButtons.OK,MessageBoxIcon.Error); }); } });
+            ThreadPool.QueueUserWorkItem(state=>{ try { if(!ReferenceEquals(worker,current))return; current.Reprint(id); Ui(()=>{if(ReferenceEquals(worker,current))MessageBox.Show(this,"补打任务已排队。","完成");}); } catch(Exception e){ Ui(()=>{ if(ReferenceEquals(worker,current))MessageBox.Show(this,e.Message,"补打失败",MessageBoxButtons.OK,MessageBoxIcon.Error); }); } });
         }
         /// <summary>
         /// Calls made after the form is disposed, or before its handle exists, are dropped, because

@@ -22,8 +22,7 @@ namespace Selvavio.PrintClient {
         void Status(string text) {
             var handler = StatusChanged;
             if (handler == null) return;
-            foreach (Delegate item in handler.GetInvocationList()) {
-                var observer = (Action<string>)item;
+            foreach (Action<string> observer in handler.GetInvocationList()) {
                 try { observer(text); }
                 // The tray window may close while a poll is still running; polling remains authoritative.
                 catch (Exception error) { ClientLog.Write("WARN", "状态界面通知失败：" + error.Message); }
@@ -183,11 +182,11 @@ namespace Selvavio.PrintClient {
                 List<JobState> batch = complete.Skip(offset).Take(100).ToList();
                 HashSet<string> allowed = new HashSet<string>(api.Retention(batch.Select(e => e.Id)));
                 foreach (var state in batch.Where(e => allowed.Contains(e.Id))) {
-                    string base64 = Path.GetFullPath(config.DownloadDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    string downloadRoot = Path.GetFullPath(config.DownloadDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     string path = Path.GetFullPath(state.File);
                     // Only files inside the download folder named job-<digits>.pdf or .html are
                     // deleted.
-                    if (!path.StartsWith(base64, StringComparison.OrdinalIgnoreCase) || !Regex.IsMatch(Path.GetFileName(path), @"^job-\d+\.(pdf|html)$", RegexOptions.IgnoreCase)) continue;
+                    if (!path.StartsWith(downloadRoot, StringComparison.OrdinalIgnoreCase) || !Regex.IsMatch(Path.GetFileName(path), @"^job-\d+\.(pdf|html)$", RegexOptions.IgnoreCase)) continue;
                     // FileDeletedAt is set only after the delete works, so failed deletes are
                     // tried again.
                     try { TryDelete(path); ledger.Update(state.Id, s => s.FileDeletedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()); }

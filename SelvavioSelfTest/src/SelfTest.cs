@@ -394,7 +394,7 @@ namespace Selvavio.PrintClient
                         throw new Exception("心跳未正确上传令牌或纸盒字段。");
 
                     // 启动残缺的账本不得影响主列表，也不得用新证据替换原始损坏数据。
-                    bool staleCorruptInputAccepted = false;
+                    bool corruptOverwriteRefused = false;
                     // The directory name is recomputed here as the first 24 hex characters of the
                     // SHA-256 of "server|clientId". This lets the test plant damaged files next to
                     // the real ledger entries.
@@ -415,10 +415,9 @@ namespace Selvavio.PrintClient
                         || entries.Single(e => e.Id == "16").Phase != "CORRUPT" || ledger.Read("14") == null
                         || ledger.Read("14").Phase != "CORRUPT")
                         throw new Exception("损坏账本必须逐条标记，正常记录仍须可读取。");
-                    staleCorruptInputAccepted = false;
                     try { ledger.Update("14", delegate(JobState state) { state.Phase = "ACKED"; state.Status = "DONE"; }); }
-                    catch (InvalidDataException) { staleCorruptInputAccepted = true; }
-                    if (!staleCorruptInputAccepted || !File.ReadAllBytes(truncatedPath).SequenceEqual(truncatedBefore))
+                    catch (InvalidDataException) { corruptOverwriteRefused = true; }
+                    if (!corruptOverwriteRefused || !File.ReadAllBytes(truncatedPath).SequenceEqual(truncatedBefore))
                         throw new Exception("损坏账本不能被新状态覆盖，原始证据须保留。");
 
                     // 领到账本已损坏的任务时，该任务不下载送印，同批正常任务的下载与回执不受影响。
@@ -507,7 +506,7 @@ namespace Selvavio.PrintClient
                     if (nextRequest == firstRequest) throw new Exception("成功补打后未更换请求编号。");
                     // 防止旧配置把 Token/PDF 指向任意主机。
                     rejected = false;
-                    // The host does not match the configured server, so validation must throw.
+                    // The server address has a path, not the root, so validation must throw.
                     try { new ClientConfig { Server = "https://example.com/other", Token = "x" }.Validate(); }
                     catch (InvalidOperationException) { rejected = true; }
                     if (!rejected) throw new Exception("服务端路径没有拒绝。");
@@ -546,8 +545,8 @@ namespace Selvavio.PrintClient
                     libraryJob.Parameters["duplex"] = "DUPLEX";
                     libraryJob.Parameters["page_selection"] = "1-5";
                     // The result is expected to contain "3x" and "duplex" and to end with ",1-5".
-                    string fiveCopies = PrintEngine.BuildPrintSettings(libraryJob, routed);
-                    if (!fiveCopies.Contains("3x") || !fiveCopies.Contains("duplex") || !fiveCopies.EndsWith(",1-5"))
+                    string threeCopies = PrintEngine.BuildPrintSettings(libraryJob, routed);
+                    if (!threeCopies.Contains("3x") || !threeCopies.Contains("duplex") || !threeCopies.EndsWith(",1-5"))
                         throw new Exception("五页三份双面的打印参数未保留份数、双面与选页。");
                     // The ranges overlap on page 3, so the settings must be rejected.
                     libraryJob.Parameters["page_selection"] = "1-3,3-5";
